@@ -1,0 +1,492 @@
+using System.Collections.Generic;
+using UnityEngine;
+using LiteNetLib;
+using LiteNetLibManager;
+using DevExtension;
+using Newtonsoft.Json;
+
+namespace MultiplayerARPG
+{
+    /// <summary>
+    /// NPC that players talk to through chat while standing near it. It hands out, abandons and
+    /// completes quests, and can be paid to summon a follower. Its replies are brace-delimited
+    /// strings that are not strict JSON, because the keys are unquoted.
+    /// </summary>
+    public class GptNpcEntity : NpcEntity
+    {
+        [Category(5, "NPC Settings")]
+
+        [Tooltip("Collider that triggers NPC to target player to have conversation with")]
+        public CapsuleCollider chatDistanceCollider;
+        private UINpcEntity _uiNpcEntity;
+        private NpcQuestIndicator _questIndicator;
+        public GameObject portal;
+        public UIChatMessage UIChatBubble { get; protected set; }
+        public float followAgentLife = 60f;
+        public int goldFollowPrice = 1000;
+        public ItemAmount[] itemFollowPrice = new ItemAmount[0];
+        /// <summary>
+        /// Cleared while a follower summon is active and set again by resetAgent, so one NPC has at
+        /// most one follower at a time.
+        /// </summary>
+        private bool canSpawnFollowAgent = true;
+        public int summonDataId = 1494904976;
+        public string PromptFileLocation;
+        /// <summary>
+        /// Keyed by character name. A second player with the same name replaces nothing, because
+        /// TryAdd keeps the first entry.
+        /// </summary>
+        public Dictionary<string, IPlayerCharacterData> AiChattingPlayerCharactersByName = new Dictionary<string, IPlayerCharacterData>();
+        public List<Quest> quests;
+        
+        [Tooltip("Chat bubble will instantiates to this transform")]
+        [SerializeField]
+        private Transform chatBubbleTransform;
+
+        public Transform ChatBubbleTransform
+        {
+            get { return chatBubbleTransform; }
+            set { chatBubbleTransform = value; }
+        }
+        
+        /// <summary>
+        /// Entering the chat collider registers the player as a listener. Both the tag and a player
+        /// entity component are required, so other tagged objects are ignored.
+        /// </summary>
+        private void OnTriggerEnter(Collider collision)
+        {
+            if (collision.gameObject.tag == "PlayerTag" && collision.gameObject.GetComponent<BasePlayerCharacterEntity>() != null)
+            {
+                BasePlayerCharacterEntity collider = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
+                Debug.Log("- "+ collider.GetType().Name);
+                Debug.Log(collision.gameObject.GetComponent<BasePlayerCharacterEntity>());
+                ChatWithPlayer(collider);
+            }
+        }
+
+        /// <summary>
+        /// Leaving the collider removes the player's listener entry.
+        /// </summary>
+        private void OnTriggerExit(Collider collision)
+        {
+            if (collision.gameObject.tag == "PlayerTag" && collision.gameObject.GetComponent<BasePlayerCharacterEntity>()!=null)
+            {
+                BasePlayerCharacterEntity collider = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
+                ChatWithPlayer(collider, false);
+            }
+
+        }
+
+        public string GetPrompt(string filePath)
+        {
+            return null;
+        }
+         
+        public void ProcessMessage(ChatMessage message)
+        {
+        }
+
+        /// <summary>
+        /// Accepts every quest in the list, not just one. The title, description and reward
+        /// returned come from the last quest. The reward is read from rewardItems[0], so each quest
+        /// needs at least one reward item.
+        /// </summary>
+        public string StartQuest(string playerName)
+        {
+            // Get the current BaseCharacterEntity
+            BasePlayerCharacterEntity character;
+            // The lookup result is not checked. An unknown name leaves character null, and the
+            // loop then dereferences it.
+            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character);
+            string questName = "";
+            string questDescription = "";
+            string rewardName = "";
+
+            foreach (Quest quest in quests)
+            {
+                // Assign the Quest
+                character.AcceptQuest(quest.DataId);
+                questName = quest.DefaultTitle;
+                questDescription = quest.DefaultDescription;
+                rewardName = quest.rewardItems[0].item.Title;
+            }
+            // An empty quest list leaves questName empty, which produces the error reply.
+            if(questName == "" || questName == null)
+            {
+                return "{error: \"no quest available\"}";
+            }
+            return "{quest: \"" + questName + "\", description: \"" + questDescription + "\", reward: \"" + rewardName + "\"}";
+
+        }
+        
+        /// <summary>
+        /// Abandons every quest in the list and reports the last one. The reward lookup still needs
+        /// rewardItems[0] to exist.
+        /// </summary>
+        public string AbandonQuest(string playerName)
+        {
+            // Get the current BaseCharacterEntity
+            BasePlayerCharacterEntity character;
+            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character);
+            string questName = "";
+            string questDescription = "";
+           
+            foreach (Quest quest in quests)
+            {
+                character.AbandonQuest(quest.DataId);
+                questName = quest.DefaultTitle;
+                questDescription = quest.DefaultDescription;
+                string rewardName = quest.rewardItems[0].item.Title;
+            }
+            if(questName == "" || questName == null)
+            {
+                return "{error: \"no quest available\"}";
+            }
+            return "{quest: \"" + questName + "\", description: \"" + questDescription + "\"}";
+
+        }
+
+
+        /// <summary>
+        /// Only the first quest in the character's quest list is tried. Both the success path and
+        /// the failure path return inside the first iteration.
+        /// </summary>
+        public string CompleteQuest(string playerName)
+        {
+            // Get the current BaseCharacterEntity
+            BasePlayerCharacterEntity character;
+            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character);
+            string questName = "";
+            string rewardName = "";
+            string questDescription = "";
+            foreach (CharacterQuest quest in character.Quests)
+            {
+                bool isCompleted = character.CompleteQuest(quest.GetQuest().DataId);
+                questName = quest.GetQuest().DefaultTitle;
+                questDescription = quest.GetQuest().DefaultDescription;
+                rewardName = quest.GetQuest().rewardItems[0].item.Title;
+                if (!isCompleted)
+                {
+                    return "{error: \"tasks not completed\", quest: \"" + questName + "\", description: \"" + questDescription + "\"}";
+                }
+                return "{quest: \"" + questName + "\", description: \"" + questDescription + "\", reward: \"" + rewardName + "\"}";
+
+            }
+            // Reached only when the character has no quests at all.
+            return "{error: \"no quest available\"}";
+
+        }
+
+        /// <summary>
+        /// Gold takes priority. When goldFollowPrice is above zero, the item price is never
+        /// charged. When neither price is set, the reply reports success without spawning anything.
+        /// </summary>
+        public string FollowPlayer(string playerName)
+        {
+            BaseCharacterEntity followCharacter;
+            BasePlayerCharacterEntity playerCharacter;
+            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out playerCharacter);
+            followCharacter = playerCharacter;
+
+            if(goldFollowPrice > 0)
+            {
+                // Example: with 1000 gold and a price of 1000 the check passes and leaves 0 gold.
+                if(playerCharacter.Gold >= goldFollowPrice)
+                {
+                    playerCharacter.Gold -= goldFollowPrice;
+                    SpawnFollowAgent(followCharacter);
+                    return "{success: \"true\"}";
+                }
+                else
+                {
+                    return "{error: \"Not enough gold\"}";
+                }
+            }
+            else if(itemFollowPrice.Length > 0 && itemFollowPrice[0].item != null)
+            {
+                UITextKeys message;
+                Dictionary<BaseItem, int> usageItems;
+                // The item check runs before any items are removed, so a failed check leaves the
+                // inventory untouched.
+                if (playerCharacter.HasEnoughNonEquipItemAmounts(GameDataHelpers.CombineItems(itemFollowPrice, null), out message, out usageItems))
+                {
+                    playerCharacter.DecreaseItems(itemFollowPrice);
+                    SpawnFollowAgent(followCharacter);
+                    return "{success: \"true\"}";
+                }
+                else
+                {
+                    return "{error: \"Not enough items.\"}";
+                }
+
+            }
+            else
+            {
+                return "{success: \"true\"}";
+            }
+
+        }
+
+        /// <summary>
+        /// Sends a local-channel chat message from this NPC to every connection. Messages over 30
+        /// characters are wrapped first.
+        /// </summary>
+        public void BroadcastChatMessage(string message)
+        {
+            if (message.Length > 30)
+            {
+                message = InsertLineBreaks(message);
+            }
+
+            ChatMessage chatMessage = new ChatMessage()
+            {
+                channel = ChatChannel.Local,
+                message = message,
+                senderName = this.name,
+                timestamp = BaseGameNetworkManager.Singleton.ServerTimestamp,
+            };
+            // Message id 102 must match the id the clients register for chat packets.
+            Manager.ServerSendPacketToAllConnections(
+                0,
+                DeliveryMethod.ReliableOrdered,
+                102,
+                chatMessage,
+                null);
+            return;
+        }
+
+        /// <summary>
+        /// Greedy word wrap at 30 characters, where each word counts its length plus one trailing
+        /// space. Example: "aaaaaaaaaa bbbbbbbbbbbbbbbbbbbb" takes 11 characters for the first
+        /// word, so the second word (21 characters) would reach 32 and starts a new line. A single
+        /// word longer than 30 characters stays on its own line unbroken. The result always ends
+        /// with a space.
+        /// </summary>
+        private string InsertLineBreaks(string message)
+        {
+            string[] words = message.Split(' ');
+            string result = "";
+            int charCount = 0;
+
+            foreach (string word in words)
+            {
+                if (charCount + word.Length + 1 <= 30)
+                {
+                    result += word + " ";
+                    charCount += word.Length + 1;
+                }
+                else
+                {
+                    result += "\n" + word + " ";
+                    charCount = word.Length + 1;
+                }
+            }
+
+            return result;
+        }
+
+        public void Chat()
+        {
+        }
+
+        public void StartListeningToPlayer(IPlayerCharacterData playerCharacter)
+        {
+            Debug.Log(this.name + " Agent is listening to " + playerCharacter.CharacterName);
+            AiChattingPlayerCharactersByName.TryAdd(playerCharacter.CharacterName, playerCharacter);
+        }
+
+        public void StopListeningToPlayer(IPlayerCharacterData playerCharacter)
+        {
+            Debug.Log(this.name + " Agent stopped listening to " + playerCharacter.CharacterName + ".");
+            AiChattingPlayerCharactersByName.Remove(playerCharacter.CharacterName);
+        }
+        
+        /// <summary>
+        /// Hides this NPC's spawned object by lifting it 1000 units, then summons a follower for
+        /// the paying character. The NPC is restored 5 seconds after the follower's lifetime ends.
+        /// </summary>
+        public void SpawnFollowAgent(BaseCharacterEntity characterEntity)
+        {
+            if(canSpawnFollowAgent == false)
+            {
+                return;
+            }
+            Debug.Log ("Looking for NPC to disable cuz we're following, this agent's name is: " + this.name);
+            foreach (var x in BaseGameNetworkManager.Singleton.Assets.GetSpawnedObjects()) {
+
+                // Matching is by GameObject name, so spawned objects that share this name are all
+                // moved, and the summon is applied for each of them.
+                if(x.name == this.name)
+                {
+                    Debug.Log("name: " + x.name);
+                    Debug.Log("AssetID: " + x.AssetId);
+                    Debug.Log(string.Format("HashAssetID: {0}", x.HashAssetId));
+                    Debug.Log(string.Format("Gameobject: {0}", x.gameObject));
+                    Debug.Log(string.Format("InstanceID: {0}", x.GetInstanceID()));
+                    Debug.Log(string.Format("Type: {0}", x.GetType()));
+                    Debug.Log("FollowAgent was spawned:");
+
+                    canSpawnFollowAgent = false;
+                    // Teleport is called after Translate so the new position is synced through the
+                    // entity rather than only changed locally.
+                    x.transform.Translate(Vector3.up * 1000);
+                    x.gameObject.GetComponent<BaseGameEntity>().Teleport(x.transform.position, x.transform.rotation);
+
+                    ApplySkillSummon(characterEntity, 1);
+                    Invoke(nameof(resetAgent), followAgentLife + 5f);
+                }
+
+
+            }
+        }
+
+        /// <summary>
+        /// Summons the configured summonDataId at level 1 for followAgentLife seconds and records
+        /// the summon on the user. The skillLevel parameter is not used.
+        /// </summary>
+        protected void ApplySkillSummon(BaseCharacterEntity skillUser, int skillLevel)
+        {
+            Debug.Log("Follow");
+            Debug.Log(skillUser.Title ?? "");
+            Debug.Log($"{skillUser.Entity}" ?? "");
+
+            CharacterSummon summonData = CharacterSummon.Create(SummonType.Skill, summonDataId);
+            summonData.GetPrefab();
+
+            summonData.Summon(skillUser, 1, followAgentLife);
+
+            skillUser.Summons.Add(summonData);
+
+            Debug.Log($"{summonData.dataId}" ?? "");
+
+        }
+
+        /// <summary>
+        /// Moves the first object with this name back down by 1000 units, which undoes the offset
+        /// applied in SpawnFollowAgent. If no object matches, canSpawnFollowAgent stays false, so
+        /// no further followers can spawn.
+        /// </summary>
+        private void resetAgent()
+        {
+            bool found = true;
+            foreach (var x in BaseGameNetworkManager.Singleton.Assets.GetSpawnedObjects())
+            {
+
+                if (x.name == this.name)
+                {
+                    Debug.Log("name: " + x.name);
+                    Debug.Log("AssetID: " + x.AssetId);
+                    Debug.Log(string.Format("HashAssetID: {0}", x.HashAssetId));
+                    Debug.Log(string.Format("Gameobject: {0}", x.gameObject));
+                    Debug.Log(string.Format("InstanceID: {0}", x.GetInstanceID()));
+                    Debug.Log(string.Format("Type: {0}", x.GetType()));
+
+                    x.transform.Translate(Vector3.down * 1000);
+                    x.gameObject.GetComponent<BaseGameEntity>().Teleport(x.transform.position, x.transform.rotation);
+                    canSpawnFollowAgent = true;
+                    // The flag is inverted: found is set to false once the object is found, and
+                    // the error below is logged when nothing matched.
+                    found = false;
+                    break;
+                }
+            }
+
+            if (found)
+            {
+                Debug.LogError("Could not reset " + this.name + "agent.");
+            }
+
+        }
+
+        /// <summary>
+        /// Listener entries are kept only while the server uses FilteredServerChatHandlers. When
+        /// the name is not online, the current player names are logged instead.
+        /// </summary>
+        private void ChatWithPlayer(BasePlayerCharacterEntity playerCharacterEntity, bool chatIsTrue = true)
+        {
+            if(GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerCharacterEntity.CharacterName, out IPlayerCharacterData playerCharacterData))
+            {
+                if (GameInstance.ServerChatHandlers is FilteredServerChatHandlers)
+                {
+                    if (chatIsTrue)
+                    {
+                        StartListeningToPlayer(playerCharacterData);
+                    }
+                    else
+                    {
+                        StopListeningToPlayer(playerCharacterData);
+                    }
+                }
+            }
+            else
+            {
+                foreach(IPlayerCharacterData data in GameInstance.ServerUserHandlers.GetPlayerCharacters())
+                {
+                    Debug.Log("Current players:" + data.CharacterName);
+                }
+
+            }
+        }
+
+        public void ActivatePortal()
+        {
+            if(portal)
+            {
+                portal.SetActive(true);
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds the chat bubble while carrying history forward. The previous first line moves
+        /// to slot 2 and the previous second line moves to slot 3. Slots left empty have their
+        /// parent hidden. The new bubble destroys itself after destroyDelay.
+        /// </summary>
+        public virtual void InstantiateChatBubble(UIChatMessage prefab, ChatMessage chatMessage, float destroyDelay)
+        {
+            string chatMessgeBubble1 = "";
+            string chatMessgeBubble2 = "";
+
+            if(prefab == null)
+            {
+                return;
+            }
+            if (UIChatBubble != null)
+            { 
+                if(UIChatBubble.GetComponent<GameUIChatMessage>() != null)
+                {
+                    chatMessgeBubble2 = UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.text;
+                    chatMessgeBubble1 = UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly.text;
+                    if (UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.text == "")
+                    {
+                        UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.transform.parent.gameObject.SetActive(false);
+                    }
+                }
+
+                // The history text is read from the old bubble before it is destroyed.
+                Destroy(UIChatBubble.gameObject);
+            }
+
+            UIChatBubble = Instantiate(prefab, ChatBubbleTransform);
+            UIChatBubble.transform.localPosition = Vector3.zero;
+            UIChatBubble.Data = chatMessage;
+            
+            if(UIChatBubble.GetComponent<GameUIChatMessage>() != null)
+            {
+                UIChatBubble.GetComponent<GameUIChatMessage>().HideBubbles(destroyDelay);
+                UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.text = chatMessgeBubble1;
+                UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.text = chatMessgeBubble2;
+                if (UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.text == "")
+                {
+                    UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.transform.parent.gameObject.SetActive(false);
+                }
+
+                if (UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.text == "")
+                {
+                    UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.transform.parent.gameObject.SetActive(false);
+                }
+            }
+
+            Destroy(UIChatBubble.gameObject, destroyDelay);
+        }
+    }
+}
