@@ -1,9 +1,14 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Text;
 using UnityEngine;
 using LiteNetLib;
 using LiteNetLibManager;
 using DevExtension;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace MultiplayerARPG
 {
@@ -32,6 +37,15 @@ namespace MultiplayerARPG
         private bool canSpawnFollowAgent = true;
         public int summonDataId = 1494904976;
         public string PromptFileLocation;
+        [Tooltip("Address of the chat-completion service that answers for this NPC")]
+        public string chatCompletionUrl = "https://api.openai.com/v1/chat/completions";
+        public string chatCompletionKey = "";
+        public string chatCompletionModel = "gpt-4o-mini";
+        private static readonly HttpClient httpClient = new HttpClient();
+        /// <summary>
+        /// This NPC's conversation with the chat-completion service: the prompt, then every line.
+        /// </summary>
+        private readonly List<JObject> conversation = new List<JObject>();
         /// <summary>
         /// Keyed by character name. A second player with the same name replaces nothing, because
         /// TryAdd keeps the first entry.
@@ -79,11 +93,21 @@ namespace MultiplayerARPG
 
         public string GetPrompt(string filePath)
         {
-            return null;
+            return File.ReadAllText(filePath);
         }
          
+        /// <summary>
+        /// Adds the player's line as "name: text", after the prompt the first time, and asks the
+        /// service for the answer.
+        /// </summary>
         public void ProcessMessage(ChatMessage message)
         {
+            if (conversation.Count == 0)
+            {
+                conversation.Add(JObject.FromObject(new { role = "system", content = GetPrompt(PromptFileLocation) }));
+            }
+            conversation.Add(JObject.FromObject(new { role = "user", content = message.senderName + ": " + message.message }));
+            Chat();
         }
 
         /// <summary>
@@ -285,8 +309,62 @@ namespace MultiplayerARPG
             return result;
         }
 
-        public void Chat()
+        /// <summary>
+        /// Sends the conversation to the chat-completion service. When the answer calls this NPC's
+        /// functions, each result is added to the conversation and the service is asked again; a
+        /// plain answer is broadcast.
+        /// </summary>
+        public async void Chat()
         {
+            Dictionary<string, Func<string, string>> functions = ChatFunctions();
+            JArray tools = new JArray();
+            foreach (string name in functions.Keys)
+            {
+                JObject parameters = new JObject { ["type"] = "object", ["properties"] = new JObject() };
+                if (name != nameof(ActivatePortal))
+                {
+                    parameters["properties"]["playerName"] = new JObject { ["type"] = "string" };
+                    parameters["required"] = new JArray("playerName");
+                }
+                tools.Add(JObject.FromObject(new { type = "function", function = new { name, parameters } }));
+            }
+            string request = JsonConvert.SerializeObject(new { model = chatCompletionModel, messages = conversation, tools });
+            HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Post, chatCompletionUrl)
+            {
+                Content = new StringContent(request, Encoding.UTF8, "application/json"),
+            };
+            httpRequest.Headers.Add("Authorization", "Bearer " + chatCompletionKey);
+            HttpResponseMessage response = await httpClient.SendAsync(httpRequest);
+            JObject answer = (JObject)JObject.Parse(await response.Content.ReadAsStringAsync())["choices"][0]["message"];
+            conversation.Add(answer);
+            if (answer["tool_calls"] is JArray calls && calls.Count > 0)
+            {
+                foreach (JToken call in calls)
+                {
+                    string playerName = (string)JObject.Parse((string)call["function"]["arguments"])["playerName"];
+                    string reply = functions[(string)call["function"]["name"]](playerName);
+                    conversation.Add(JObject.FromObject(new { role = "tool", tool_call_id = (string)call["id"], content = reply }));
+                }
+                Chat();
+                return;
+            }
+            BroadcastChatMessage((string)answer["content"]);
+        }
+
+        /// <summary>
+        /// The functions offered to the service, by name. All but ActivatePortal take the player's
+        /// name.
+        /// </summary>
+        private Dictionary<string, Func<string, string>> ChatFunctions()
+        {
+            return new Dictionary<string, Func<string, string>>
+            {
+                { nameof(StartQuest), StartQuest },
+                { nameof(AbandonQuest), AbandonQuest },
+                { nameof(CompleteQuest), CompleteQuest },
+                { nameof(FollowPlayer), FollowPlayer },
+                { nameof(ActivatePortal), playerName => { ActivatePortal(); return "{success: \"true\"}"; } },
+            };
         }
 
         public void StartListeningToPlayer(IPlayerCharacterData playerCharacter)

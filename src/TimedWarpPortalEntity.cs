@@ -9,5 +9,15 @@ namespace MultiplayerARPG
     {
         [Tooltip("The amount of the time the portal is active")]
         public float activeDuration = 5f;
+
+        private void OnEnable()
+        {
+            Invoke(nameof(Deactivate), activeDuration);
+        }
+
+        private void Deactivate()
+        {
+            gameObject.SetActive(false);
+        }
     }
 }
