@@ -176,13 +176,14 @@ namespace Example
         // Lets frames pass in real time until the NPC says something or the seconds are over.
         public bool WaitForNpc(float seconds = 5f)
         {
-            int said = Received.Count(x => x.senderName == Npc.name);
-            for (float waited = 0f; waited < seconds && Received.Count(x => x.senderName == Npc.name) == said; waited += 0.02f)
+            int NpcLines() => Received.Count(x => x.senderName == Npc.name);
+            int said = NpcLines();
+            for (float waited = 0f; waited < seconds && NpcLines() == said; waited += 0.02f)
             {
                 Thread.Sleep(20);
                 Engine.Frame(0.02f);
             }
-            return Received.Count(x => x.senderName == Npc.name) > said;
+            return NpcLines() > said;
         }
 
         public List<MonsterCharacterEntity> Monsters() =>
