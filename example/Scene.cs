@@ -62,7 +62,7 @@ namespace Example
             Player = Entity<PlayerCharacterEntity>("Hero", Places["away"], 0.5f);
             Player.gameObject.tag = "PlayerTag";
             Player.CharacterName = "Hero";
-            Player.Gold = 1500;
+            Player.Gold = 2500;
             GameInstance.ServerUserHandlers.AddPlayerCharacter(Player);
 
             Npc = Entity<GptNpcEntity>("Sage", Vector3.zero, 5f);

@@ -119,9 +119,10 @@ namespace MultiplayerARPG
         {
             // Get the current BaseCharacterEntity
             BasePlayerCharacterEntity character;
-            // The lookup result is not checked. An unknown name leaves character null, and the
-            // loop then dereferences it.
-            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character);
+            if (!GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character))
+            {
+                return "{error: \"player not found\"}";
+            }
             string questName = "";
             string questDescription = "";
             string rewardName = "";
@@ -151,7 +152,10 @@ namespace MultiplayerARPG
         {
             // Get the current BaseCharacterEntity
             BasePlayerCharacterEntity character;
-            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character);
+            if (!GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character))
+            {
+                return "{error: \"player not found\"}";
+            }
             string questName = "";
             string questDescription = "";
            
@@ -179,7 +183,10 @@ namespace MultiplayerARPG
         {
             // Get the current BaseCharacterEntity
             BasePlayerCharacterEntity character;
-            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character);
+            if (!GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out character))
+            {
+                return "{error: \"player not found\"}";
+            }
             string questName = "";
             string rewardName = "";
             string questDescription = "";
@@ -209,8 +216,16 @@ namespace MultiplayerARPG
         {
             BaseCharacterEntity followCharacter;
             BasePlayerCharacterEntity playerCharacter;
-            GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out playerCharacter);
+            if (!GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out playerCharacter))
+            {
+                return "{error: \"player not found\"}";
+            }
             followCharacter = playerCharacter;
+            // Only one follower at a time, so nothing is charged while the last one is out.
+            if (!canSpawnFollowAgent)
+            {
+                return "{error: \"already following\"}";
+            }
 
             if(goldFollowPrice > 0)
             {

@@ -177,11 +177,10 @@ namespace MultiplayerARPG
             else
             {
                 // After the final wave, the level resets after activationTime seconds, and wave 0
-                // spawns 5 seconds after that. Until the reset runs, this branch can repeat on
-                // each later advance; SetPortal ignores repeat opens, but each call schedules
-                // another reset and respawn.
+                // spawns 5 seconds after that. No advance runs before that respawn.
+                lastMonsterActivityTime = Time.time + activationTime + 5;
                 Invoke(nameof(ResetDifficulty), activationTime);
-                Invoke(nameof(SpawnMonsters), activationTime + 5);
+                Invoke(nameof(IncreaseDifficulty), activationTime + 5);
                 SetPortal(true); // Activate the portal
             }
         }

@@ -42,6 +42,8 @@ public class NpcFunctionTests
     {
         Scene scene = Scene.Build();
         Assert.Equal("{error: \"no quest available\"}", scene.Npc.CompleteQuest("Hero"));
+        foreach (System.Func<string, string> function in new System.Func<string, string>[] { scene.Npc.StartQuest, scene.Npc.AbandonQuest, scene.Npc.CompleteQuest, scene.Npc.FollowPlayer })
+            Assert.Equal("{error: \"player not found\"}", function("Nobody"));
         scene.Npc.quests.Clear();
         Assert.Equal("{error: \"no quest available\"}", scene.Npc.StartQuest("Hero"));
         Assert.Equal("{error: \"no quest available\"}", scene.Npc.AbandonQuest("Hero"));
@@ -53,7 +55,8 @@ public class NpcFunctionTests
         Scene scene = Scene.Build();
         GptNpcEntity npc = scene.Npc;
         Assert.Equal("{success: \"true\"}", npc.FollowPlayer("Hero"));
-        Assert.Equal(500, scene.Player.Gold);
+        Assert.Equal("{error: \"already following\"}", npc.FollowPlayer("Hero"));
+        Assert.Equal(1500, scene.Player.Gold);
         Assert.Equal(1, Followers());
         Assert.Single(scene.Player.Summons);
         Assert.Equal(1000f, npc.transform.position.y);

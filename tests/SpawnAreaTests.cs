@@ -39,6 +39,11 @@ public class SpawnAreaTests
         Assert.Equal(0f, portal.position.y);
         Engine.Step(0.4f);
         Assert.Equal(488f, portal.position.y);
+        Engine.Step(5f);
+        Assert.Equal(new[] { 1, 1 }, Levels(scene));
+        scene.Kill();
+        Engine.Step(arena.levelAdvanceTime + 0.5f);
+        Assert.Equal(new[] { 2 + 1, 3 + 1 }, Levels(scene));
     }
 
     [Fact]
