@@ -71,10 +71,10 @@ namespace MultiplayerARPG
         {
             if (collision.gameObject.tag == "PlayerTag" && collision.gameObject.GetComponent<BasePlayerCharacterEntity>() != null)
             {
-                BasePlayerCharacterEntity collider = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
-                Debug.Log("- "+ collider.GetType().Name);
+                BasePlayerCharacterEntity playerCharacterEntity = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
+                Debug.Log("- "+ playerCharacterEntity.GetType().Name);
                 Debug.Log(collision.gameObject.GetComponent<BasePlayerCharacterEntity>());
-                ChatWithPlayer(collider);
+                ChatWithPlayer(playerCharacterEntity);
             }
         }
 
@@ -85,8 +85,8 @@ namespace MultiplayerARPG
         {
             if (collision.gameObject.tag == "PlayerTag" && collision.gameObject.GetComponent<BasePlayerCharacterEntity>()!=null)
             {
-                BasePlayerCharacterEntity collider = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
-                ChatWithPlayer(collider, false);
+                BasePlayerCharacterEntity playerCharacterEntity = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
+                ChatWithPlayer(playerCharacterEntity, false);
             }
 
         }
@@ -405,25 +405,25 @@ namespace MultiplayerARPG
                 return;
             }
             Debug.Log ("Looking for NPC to disable cuz we're following, this agent's name is: " + this.name);
-            foreach (var x in BaseGameNetworkManager.Singleton.Assets.GetSpawnedObjects()) {
+            foreach (var identity in BaseGameNetworkManager.Singleton.Assets.GetSpawnedObjects()) {
 
                 // Matching is by GameObject name, so spawned objects that share this name are all
                 // moved, and the summon is applied for each of them.
-                if(x.name == this.name)
+                if(identity.name == this.name)
                 {
-                    Debug.Log("name: " + x.name);
-                    Debug.Log("AssetID: " + x.AssetId);
-                    Debug.Log(string.Format("HashAssetID: {0}", x.HashAssetId));
-                    Debug.Log(string.Format("Gameobject: {0}", x.gameObject));
-                    Debug.Log(string.Format("InstanceID: {0}", x.GetInstanceID()));
-                    Debug.Log(string.Format("Type: {0}", x.GetType()));
+                    Debug.Log("name: " + identity.name);
+                    Debug.Log("AssetID: " + identity.AssetId);
+                    Debug.Log(string.Format("HashAssetID: {0}", identity.HashAssetId));
+                    Debug.Log(string.Format("Gameobject: {0}", identity.gameObject));
+                    Debug.Log(string.Format("InstanceID: {0}", identity.GetInstanceID()));
+                    Debug.Log(string.Format("Type: {0}", identity.GetType()));
                     Debug.Log("FollowAgent was spawned:");
 
                     canSpawnFollowAgent = false;
                     // Teleport is called after Translate so the new position is synced through the
                     // entity rather than only changed locally.
-                    x.transform.Translate(Vector3.up * 1000);
-                    x.gameObject.GetComponent<BaseGameEntity>().Teleport(x.transform.position, x.transform.rotation);
+                    identity.transform.Translate(Vector3.up * 1000);
+                    identity.gameObject.GetComponent<BaseGameEntity>().Teleport(identity.transform.position, identity.transform.rotation);
 
                     ApplySkillSummon(characterEntity, 1);
                     Invoke(nameof(resetAgent), followAgentLife + 5f);
@@ -461,30 +461,28 @@ namespace MultiplayerARPG
         /// </summary>
         private void resetAgent()
         {
-            bool found = true;
-            foreach (var x in BaseGameNetworkManager.Singleton.Assets.GetSpawnedObjects())
+            bool notFound = true;
+            foreach (var identity in BaseGameNetworkManager.Singleton.Assets.GetSpawnedObjects())
             {
 
-                if (x.name == this.name)
+                if (identity.name == this.name)
                 {
-                    Debug.Log("name: " + x.name);
-                    Debug.Log("AssetID: " + x.AssetId);
-                    Debug.Log(string.Format("HashAssetID: {0}", x.HashAssetId));
-                    Debug.Log(string.Format("Gameobject: {0}", x.gameObject));
-                    Debug.Log(string.Format("InstanceID: {0}", x.GetInstanceID()));
-                    Debug.Log(string.Format("Type: {0}", x.GetType()));
+                    Debug.Log("name: " + identity.name);
+                    Debug.Log("AssetID: " + identity.AssetId);
+                    Debug.Log(string.Format("HashAssetID: {0}", identity.HashAssetId));
+                    Debug.Log(string.Format("Gameobject: {0}", identity.gameObject));
+                    Debug.Log(string.Format("InstanceID: {0}", identity.GetInstanceID()));
+                    Debug.Log(string.Format("Type: {0}", identity.GetType()));
 
-                    x.transform.Translate(Vector3.down * 1000);
-                    x.gameObject.GetComponent<BaseGameEntity>().Teleport(x.transform.position, x.transform.rotation);
+                    identity.transform.Translate(Vector3.down * 1000);
+                    identity.gameObject.GetComponent<BaseGameEntity>().Teleport(identity.transform.position, identity.transform.rotation);
                     canSpawnFollowAgent = true;
-                    // The flag is inverted: found is set to false once the object is found, and
-                    // the error below is logged when nothing matched.
-                    found = false;
+                    notFound = false;
                     break;
                 }
             }
 
-            if (found)
+            if (notFound)
             {
                 Debug.LogError("Could not reset " + this.name + "agent.");
             }
@@ -495,13 +493,13 @@ namespace MultiplayerARPG
         /// Listener entries are kept only while the server uses FilteredServerChatHandlers. When
         /// the name is not online, the current player names are logged instead.
         /// </summary>
-        private void ChatWithPlayer(BasePlayerCharacterEntity playerCharacterEntity, bool chatIsTrue = true)
+        private void ChatWithPlayer(BasePlayerCharacterEntity playerCharacterEntity, bool startListening = true)
         {
             if(GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerCharacterEntity.CharacterName, out IPlayerCharacterData playerCharacterData))
             {
                 if (GameInstance.ServerChatHandlers is FilteredServerChatHandlers)
                 {
-                    if (chatIsTrue)
+                    if (startListening)
                     {
                         StartListeningToPlayer(playerCharacterData);
                     }
@@ -536,8 +534,8 @@ namespace MultiplayerARPG
         /// </summary>
         public virtual void InstantiateChatBubble(UIChatMessage prefab, ChatMessage chatMessage, float destroyDelay)
         {
-            string chatMessgeBubble1 = "";
-            string chatMessgeBubble2 = "";
+            string chatMessageBubble1 = "";
+            string chatMessageBubble2 = "";
 
             if(prefab == null)
             {
@@ -547,8 +545,8 @@ namespace MultiplayerARPG
             { 
                 if(UIChatBubble.GetComponent<GameUIChatMessage>() != null)
                 {
-                    chatMessgeBubble2 = UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.text;
-                    chatMessgeBubble1 = UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly.text;
+                    chatMessageBubble2 = UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.text;
+                    chatMessageBubble1 = UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly.text;
                     if (UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.text == "")
                     {
                         UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.transform.parent.gameObject.SetActive(false);
@@ -566,8 +564,8 @@ namespace MultiplayerARPG
             if(UIChatBubble.GetComponent<GameUIChatMessage>() != null)
             {
                 UIChatBubble.GetComponent<GameUIChatMessage>().HideBubbles(destroyDelay);
-                UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.text = chatMessgeBubble1;
-                UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.text = chatMessgeBubble2;
+                UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly2.text = chatMessageBubble1;
+                UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.text = chatMessageBubble2;
                 if (UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.text == "")
                 {
                     UIChatBubble.GetComponent<GameUIChatMessage>().uiTextMessageOnly3.transform.parent.gameObject.SetActive(false);

@@ -16,8 +16,8 @@ namespace MultiplayerARPG
         {
             if (collision.gameObject.tag == "PlayerTag" && collision.gameObject.GetComponent<BasePlayerCharacterEntity>() != null)
             {
-                BasePlayerCharacterEntity collider = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
-                ChatWithPlayer(collider);
+                BasePlayerCharacterEntity playerCharacterEntity = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
+                ChatWithPlayer(playerCharacterEntity);
             }
         }
 
@@ -25,8 +25,8 @@ namespace MultiplayerARPG
         {
             if (collision.gameObject.tag == "PlayerTag" && collision.gameObject.GetComponent<BasePlayerCharacterEntity>()!=null)
             {
-                BasePlayerCharacterEntity collider = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
-                ChatWithPlayer(collider, false);
+                BasePlayerCharacterEntity playerCharacterEntity = collision.gameObject.GetComponent<BasePlayerCharacterEntity>();
+                ChatWithPlayer(playerCharacterEntity, false);
             }
 
         }
@@ -35,13 +35,13 @@ namespace MultiplayerARPG
         /// Updates the static table on FilteredServerChatHandlers, so every portal shares one set
         /// of listeners. If one portal's trigger exit fires, the player is removed for all portals.
         /// </summary>
-        private void ChatWithPlayer(BasePlayerCharacterEntity playerCharacterEntity, bool chatIsTrue = true)
+        private void ChatWithPlayer(BasePlayerCharacterEntity playerCharacterEntity, bool startListening = true)
         {
             if(GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerCharacterEntity.CharacterName, out IPlayerCharacterData playerCharacterData))
             {
                 if (GameInstance.ServerChatHandlers is FilteredServerChatHandlers)
                 {
-                    if (chatIsTrue)
+                    if (startListening)
                     {
                         Debug.Log("Portal is listening to " + playerCharacterData.CharacterName);
                         FilteredServerChatHandlers.PortalChattingPlayerCharactersByName.TryAdd(playerCharacterData.CharacterName, playerCharacterData);
