@@ -261,23 +261,23 @@ namespace MultiplayerARPG
                 return false;
             }
 
-            Vector3 rotation = Vector3.up;
+            Vector3 direction = Vector3.up;
             if (activate)
             {
                 if (portalOpened)
                 {
                     return false;
                 }
-                rotation = Vector3.down;
+                direction = Vector3.down;
                 Invoke(nameof(ClosePortal), activationTime);
             }
 
-            LiteNetLibIdentity outValue = null;
-            if (BaseGameNetworkManager.Singleton.Assets.TryGetSpawnedObject(portal.ObjectId, out outValue))
+            LiteNetLibIdentity portalIdentity = null;
+            if (BaseGameNetworkManager.Singleton.Assets.TryGetSpawnedObject(portal.ObjectId, out portalIdentity))
             {
                 Debug.LogError("Portal transformed.");
-                outValue.transform.Translate(rotation * 488);
-                outValue.gameObject.GetComponent<BaseGameEntity>().Teleport(outValue.transform.position, outValue.transform.rotation);
+                portalIdentity.transform.Translate(direction * 488);
+                portalIdentity.gameObject.GetComponent<BaseGameEntity>().Teleport(portalIdentity.transform.position, portalIdentity.transform.rotation);
                 // portalOpened is set to true even when closing. ClosePortal resets it to false
                 // after a successful call.
                 portalOpened = true;
