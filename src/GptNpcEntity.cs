@@ -214,13 +214,11 @@ namespace MultiplayerARPG
         /// </summary>
         public string FollowPlayer(string playerName)
         {
-            BaseCharacterEntity followCharacter;
             BasePlayerCharacterEntity playerCharacter;
             if (!GameInstance.ServerUserHandlers.TryGetPlayerCharacterByName(playerName, out playerCharacter))
             {
                 return "{error: \"player not found\"}";
             }
-            followCharacter = playerCharacter;
             // Only one follower at a time, so nothing is charged while the last one is out.
             if (!canSpawnFollowAgent)
             {
@@ -233,7 +231,7 @@ namespace MultiplayerARPG
                 if(playerCharacter.Gold >= goldFollowPrice)
                 {
                     playerCharacter.Gold -= goldFollowPrice;
-                    SpawnFollowAgent(followCharacter);
+                    SpawnFollowAgent(playerCharacter);
                     return "{success: \"true\"}";
                 }
                 else
@@ -250,7 +248,7 @@ namespace MultiplayerARPG
                 if (playerCharacter.HasEnoughNonEquipItemAmounts(GameDataHelpers.CombineItems(itemFollowPrice, null), out message, out usageItems))
                 {
                     playerCharacter.DecreaseItems(itemFollowPrice);
-                    SpawnFollowAgent(followCharacter);
+                    SpawnFollowAgent(playerCharacter);
                     return "{success: \"true\"}";
                 }
                 else
@@ -441,7 +439,7 @@ namespace MultiplayerARPG
         {
             Debug.Log("Follow");
             Debug.Log(skillUser.Title ?? "");
-            Debug.Log($"{skillUser.Entity}" ?? "");
+            Debug.Log($"{skillUser.Entity}");
 
             CharacterSummon summonData = CharacterSummon.Create(SummonType.Skill, summonDataId);
             summonData.GetPrefab();
@@ -450,7 +448,7 @@ namespace MultiplayerARPG
 
             skillUser.Summons.Add(summonData);
 
-            Debug.Log($"{summonData.dataId}" ?? "");
+            Debug.Log($"{summonData.dataId}");
 
         }
 

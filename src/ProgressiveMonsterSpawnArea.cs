@@ -69,9 +69,9 @@ namespace MultiplayerARPG
             {
                 foreach (var monsterData in difficultyLevels[i].monsters)
                 {
-                    if ((monsterData.prefab as BaseGameEntity) != null)
+                    if (monsterData.prefab != null)
                     {
-                        BaseGameNetworkManager.Singleton.Assets.RegisterPrefab((monsterData.prefab as BaseGameEntity).Identity);
+                        BaseGameNetworkManager.Singleton.Assets.RegisterPrefab(monsterData.prefab.Identity);
                         // Names are recorded by EntityTitle so that activity detection counts only
                         // this area's monster types.
                         monsterNames.Add(monsterData.prefab.EntityTitle);
@@ -132,9 +132,8 @@ namespace MultiplayerARPG
 
             foreach (Collider activityCollider in activityColliders)
             {  
-                var component = activityCollider.GetComponent<Component>();
-                var playerCharacterEntity = component.GetComponent<PlayerCharacterEntity>();
-                var monsterCharacterEntity = component.GetComponent<MonsterCharacterEntity>();
+                var playerCharacterEntity = activityCollider.GetComponent<PlayerCharacterEntity>();
+                var monsterCharacterEntity = activityCollider.GetComponent<MonsterCharacterEntity>();
 
                 if (playerCharacterEntity != null)
                 {
